@@ -1,0 +1,5 @@
+using System.Windows;
+namespace TorviRo;
+public partial class App : Application
+{
+}
