@@ -691,16 +691,15 @@ public partial class MainWindow : Window
             AlignRight.IsChecked = task.Alignment == ContentAlignmentMode.Right;
             MirrorPreviewMode.IsChecked = task.MirrorPreview;
             NormalPreviewMode.IsChecked = !task.MirrorPreview;
-            // Only the preset values 0.5, 1 and 2 survive a restore. Any other stored vertical
-            // spacing becomes 0.5, so the custom branch below is never checked on restore.
-            var verticalSpacing = task.NumberVerticalSpacingCm is 0.5 or 1 or 2 ? task.NumberVerticalSpacingCm : 0.5;
+            // Any positive vertical spacing is kept. A value that is not a preset selects the
+            // custom option.
+            var verticalSpacing = task.NumberVerticalSpacingCm > 0 ? task.NumberVerticalSpacingCm : 0.5;
             NumberVertical05.IsChecked = verticalSpacing == 0.5;
             NumberVertical10.IsChecked = verticalSpacing == 1;
             NumberVertical20.IsChecked = verticalSpacing == 2;
             NumberVerticalCustom.IsChecked = verticalSpacing != 0.5 && verticalSpacing != 1 && verticalSpacing != 2;
             NumberVerticalCustomBox.Text = verticalSpacing.ToString(CultureInfo.InvariantCulture);
-            // Unlike vertical spacing, any positive horizontal spacing is kept. A value that is
-            // not a preset selects the custom option.
+            // Horizontal spacing is restored the same way.
             var horizontalSpacing = task.NumberHorizontalSpacingCm > 0 ? task.NumberHorizontalSpacingCm : 0.5;
             NumberHorizontal05.IsChecked = horizontalSpacing == 0.5;
             NumberHorizontal10.IsChecked = horizontalSpacing == 1;

@@ -279,7 +279,7 @@ public sealed class RenderService
                 // Despite the name, this is in pixels: the margin in cm is multiplied by 10 to get
                 // mm, then scaled to pixels.
                 double insetMm = settings.PageMarginCm * 10d * pixelsPerMm;
-                canvas.DrawRect((float)insetMm, (float)insetMm, (float)(page.WidthMm * pixelsPerMm - insetMm), (float)(page.HeightMm * pixelsPerMm - insetMm), paint2);
+                canvas.DrawRect((float)insetMm, (float)insetMm, (float)(page.WidthMm * pixelsPerMm - insetMm * 2), (float)(page.HeightMm * pixelsPerMm - insetMm * 2), paint2);
             }
         }
         finally

@@ -77,7 +77,7 @@ public static class TextLayoutService
             Typeface = FontService.Get(fontKey),
             TextSize = (float)(textSizeMm * LayoutMeasurementScale),
             IsAutohinted = false,
-            HintingLevel = SKPaintHinting.None,
+            HintingLevel = SKPaintHinting.NoHinting,
             IsLinearText = true,
             SubpixelText = true,
         };
@@ -157,7 +157,7 @@ public static class TextLayoutService
             TextSize = (float)(textSizeMm * LayoutMeasurementScale),
             IsAntialias = true,
             IsAutohinted = false,
-            HintingLevel = SKPaintHinting.None,
+            HintingLevel = SKPaintHinting.NoHinting,
             IsLinearText = true,
             SubpixelText = true,
         };
