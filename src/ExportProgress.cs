@@ -1,0 +1,3 @@
+namespace TorviRo;
+
+public sealed record ExportProgress(int Percent, string Message);
