@@ -39,22 +39,24 @@ public sealed class PrintService
                     using var stream = File.OpenRead(source.Path);
                     AddImage(canvas, stream, item.ImageXmm, item.ImageYmm, item.ImageWidthMm, item.ImageHeightMm);
                 }
-                if (!string.IsNullOrWhiteSpace(item.MiddleText))
-                {
-                    var png = _renderer.RenderNumberPng(item.MiddleText, item.MiddleTextWidthMm, item.MiddleTextHeightMm, settings.NumberColor, settings.NumberFontKey, settings.NumberFontSizePt, resolvedTextSizeMm: item.TextSizeMm);
-                    AddImage(canvas, new MemoryStream(png), item.MiddleTextXmm, item.MiddleTextYmm, item.MiddleTextWidthMm, item.MiddleTextHeightMm);
-                }
-                if (!string.IsNullOrWhiteSpace(item.Number))
-                {
-                    var png = _renderer.RenderNumberPng(item.Number, item.NumberWidthMm, item.NumberHeightMm, settings.NumberColor, settings.NumberFontKey, settings.NumberFontSizePt, resolvedTextSizeMm: item.TextSizeMm);
-                    AddImage(canvas, new MemoryStream(png), item.NumberXmm, item.NumberYmm, item.NumberWidthMm, item.NumberHeightMm);
-                }
+                AddText(canvas, settings, item.MiddleText, item.MiddleTextXmm, item.MiddleTextYmm, item.MiddleTextWidthMm, item.MiddleTextHeightMm, item.TextSizeMm);
+                AddText(canvas, settings, item.Number, item.NumberXmm, item.NumberYmm, item.NumberWidthMm, item.NumberHeightMm, item.TextSizeMm);
             }
             var fixedPage = new FixedPage { Width = width, Height = height, Background = Brushes.White };
             fixedPage.Children.Add(canvas);
             fixedDocument.Pages.Add(new PageContent { Child = fixedPage });
         }
         dialog.PrintDocument(fixedDocument.DocumentPaginator, "排版打印");
+    }
+
+    private void AddText(Canvas canvas, LayoutSettings settings, string? text, double xMm, double yMm, double widthMm, double heightMm, double textSizeMm)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+        {
+            return;
+        }
+        var png = _renderer.RenderNumberPng(text, widthMm, heightMm, settings.NumberColor, settings.NumberFontKey, settings.NumberFontSizePt, resolvedTextSizeMm: textSizeMm);
+        AddImage(canvas, new MemoryStream(png), xMm, yMm, widthMm, heightMm);
     }
 
     private static void AddImage(Canvas canvas, Stream stream, double xMm, double yMm, double widthMm, double heightMm)
