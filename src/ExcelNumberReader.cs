@@ -21,9 +21,9 @@ public sealed class ExcelNumberReader
         // Only a headerless sheet guesses column 1 as text; a sheet with just a number header gets
         // no text column.
         if(textColumn==0 && !hasHeader && sheet.Dimension.End.Column>=2) textColumn=1;
-        // Without a number header, a text column, found or guessed, pushes numbers to column 2; a
-        // one-column sheet keeps column 1.
-        if(numberColumn==0) numberColumn=textColumn>0 && sheet.Dimension.End.Column>=2 ? 2 : 1;
+        // Without a number header, a text column 1, found or guessed, pushes numbers to column 2;
+        // otherwise, and on a one-column sheet, numbers are in column 1.
+        if(numberColumn==0) numberColumn=textColumn==1 && sheet.Dimension.End.Column>=2 ? 2 : 1;
 
         var entries=new List<NumberEntry>();
         // Row 1 is skipped only when it held a recognised header; otherwise it is data.

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
                 : "文字：" + pair.entry.MiddleText + "　编号：" + pair.entry.Value;
             NumberListPanel.Children.Add(NumberListRow(pair.index, rowText, () =>
             {
-                _numbers.Remove(pair.entry);
+                _numbers.RemoveAt(_numbers.FindIndex(entry => ReferenceEquals(entry, pair.entry)));
                 RefreshLists();
                 RebuildPreview();
             }));

@@ -40,6 +40,7 @@ public class ExcelNumberReaderTests
     {
         Assert.Equal(new NumberEntry[] { new("S1") }, Read(["Serial No", "备注"], ["S1", "x"]));
         Assert.Equal(new NumberEntry[] { new("B1", "内容一") }, Read(["text", ""], ["内容一", "B1"]));
+        Assert.Equal(new NumberEntry[] { new("A1", "你好") }, Read(["条码", "文字"], ["A1", "你好"]));
     }
 
     [Fact]
