@@ -275,11 +275,10 @@ public sealed class RenderService
             }
             if (showBleedGuide)
             {
-                using var paint2 = new SKPaint { Color = new SKColor(18, 107, 84, 150), IsStroke = true, StrokeWidth = Math.Max(1, (float)pixelsPerMm / 3), PathEffect = SKPathEffect.CreateDash(new[] { 6f, 5f }, 0) };
-                // Despite the name, this is in pixels: the margin in cm is multiplied by 10 to get
-                // mm, then scaled to pixels.
-                double insetMm = settings.PageMarginCm * 10d * pixelsPerMm;
-                canvas.DrawRect((float)insetMm, (float)insetMm, (float)(page.WidthMm * pixelsPerMm - insetMm * 2), (float)(page.HeightMm * pixelsPerMm - insetMm * 2), paint2);
+                using var guidePaint = new SKPaint { Color = new SKColor(18, 107, 84, 150), IsStroke = true, StrokeWidth = Math.Max(1, (float)pixelsPerMm / 3), PathEffect = SKPathEffect.CreateDash(new[] { 6f, 5f }, 0) };
+                // The margin in cm is multiplied by 10 to get mm, then scaled to pixels.
+                double insetPixels = settings.PageMarginCm * 10d * pixelsPerMm;
+                canvas.DrawRect((float)insetPixels, (float)insetPixels, (float)(page.WidthMm * pixelsPerMm - insetPixels * 2), (float)(page.HeightMm * pixelsPerMm - insetPixels * 2), guidePaint);
             }
         }
         finally
