@@ -438,7 +438,7 @@ public partial class MainWindow : Window
         var horizontalSpacing = NumberHorizontalCustom.IsChecked == true
             ? ParseDouble(NumberHorizontalCustomBox.Text, "编号自定义左右间距")
             : NumberHorizontal20.IsChecked == true ? 2 : NumberHorizontal10.IsChecked == true ? 1 : 0.5;
-        var fontKey = (FontBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "NotoSansSC";
+        var fontKey = (FontBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? FontService.NotoSans;
         return new LayoutSettings(
             mode,
             imageWidth,
@@ -809,7 +809,7 @@ public partial class MainWindow : Window
         ? ParseDouble(NumberHorizontalCustomBox.Text, "编号自定义左右间距")
         : NumberHorizontal20.IsChecked == true ? 2 : NumberHorizontal10.IsChecked == true ? 1 : 0.5;
 
-    private string CurrentFontKey() => (FontBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "NotoSansSC";
+    private string CurrentFontKey() => (FontBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? FontService.NotoSans;
 
     private double CurrentNumberFontSize()
     {

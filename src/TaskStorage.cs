@@ -26,7 +26,7 @@ public sealed record StoredTask(
     bool MirrorPreview,
     double NumberVerticalSpacingCm = 0.5,
     double NumberHorizontalSpacingCm = 0.5,
-    string NumberFontKey = "NotoSansSC",
+    string NumberFontKey = FontService.NotoSans,
     List<string>? MiddleTexts = null,
     double NumberFontSizePt = 0,
     double PageMarginCm = 0.5);
